@@ -76,6 +76,14 @@ namespace TELTATRO.ConsoleLicensingKit
                 publicKey, dataFilePath);
         }
 
+        private void InitializeLicenseWrapper()
+        {
+            _licenseWrapper = CreateLicensingWrapper(ExecContext, Branding.Name, RegistryRoot, Product,
+                ProductConfiguration.Company, ProductConfiguration.ProductTitle, ProductConfiguration.ApplicationReleaseDate,
+                ProductConfiguration.ProductKeyVersion, ProductConfiguration.TrialVersion, ProductConfiguration.TrialLength,
+                ReportSessionTimeoutError, ReportCodedException);
+        }
+
         async private Task<int> ActivateProductAsync()
         {
             InitializeLicenseWrapper();
@@ -104,6 +112,14 @@ namespace TELTATRO.ConsoleLicensingKit
             // Ends the whole process immediately with exit code 2009. Pending tasks and the code
             // after RunAsync do not run.
             System.Environment.Exit(2009);
+        }
+
+        private void ReportCodedException(string format, int errorCode, params object[] args)
+        {
+            // With no arguments the message is reported as it is, so braces in it don't make
+            // string.Format throw.
+            ExecContext.LogException(args == null || args.Length == 0 ? format : string.Format(format, args));
+            System.Environment.Exit(errorCode);
         }
 
 		#endregion
