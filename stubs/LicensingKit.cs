@@ -19,6 +19,7 @@ namespace TELTATRO.LicensingKit
   public class LicenseController
   {
     const string TrialStartName = "TrialStart";
+    const string TrialStartFormat = "yyyy-MM-dd";
     Url mSourceUrl;
 
     public LicenseController(string registryRoot, bool useXml, object owner)
@@ -72,7 +73,7 @@ namespace TELTATRO.LicensingKit
     {
       get
       {
-        var start = DateTime.ParseExact((string)UserLicenseRegistry.GetValue(TrialStartName + TrialVersion), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var start = DateTime.ParseExact((string)UserLicenseRegistry.GetValue(TrialStartValueName), TrialStartFormat, CultureInfo.InvariantCulture);
         return TrialLength - (DateTime.Today - start).Days;
       }
     }
@@ -80,10 +81,16 @@ namespace TELTATRO.LicensingKit
     /// <summary>Keeps today as the first day of this trial version, unless one is kept already.</summary>
     public void InitTrialKeyValues()
     {
-      if (UserLicenseRegistry.GetValue(TrialStartName + TrialVersion) == null)
+      if (UserLicenseRegistry.GetValue(TrialStartValueName) == null)
       {
-        UserLicenseRegistry.SetValue(TrialStartName + TrialVersion, DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        UserLicenseRegistry.SetValue(TrialStartValueName, DateTime.Today.ToString(TrialStartFormat, CultureInfo.InvariantCulture));
       }
+    }
+
+    /// <summary>The registry value that keeps this trial version's first day.</summary>
+    string TrialStartValueName
+    {
+      get { return TrialStartName + TrialVersion; }
     }
 
     /// <summary>Asks the server to release the data file's key, then removes the data file.</summary>
