@@ -38,7 +38,7 @@ namespace TELTATRO.ConsoleLicensingKit
             finally
             {
                 // cleanly shut down
-                ((ILicenseApplication)app).ShutdownLicenseController();
+                app.ShutdownLicenseController();
 
                 // send an enter so the calling interpreter gets the prompt back
                 System.Windows.Forms.SendKeys.SendWait("{ENTER}");
