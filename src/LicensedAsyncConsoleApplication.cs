@@ -41,21 +41,19 @@ namespace TELTATRO.ConsoleLicensingKit
         {
             InitExecContext(cancellationToken);
 
-            var result = 0;
             // If both "activate" and "deactivate" are passed, only activation runs. With neither
             // argument, nothing runs and the exit code is 0.
             if (ContainsArgument("activate"))
             {
-                result = await ActivateProductAsync();
-				return result;
+                return await ActivateProductAsync();
             }
             else if (ContainsArgument("deactivate"))
             {
                 DeactivateProduct();
 				// Deactivation always reports 0, whatever the wrapper did.
-				return result;
+                return 0;
             }
-           return result;
+            return 0;
         }
 
         #endregion
