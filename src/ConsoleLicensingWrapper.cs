@@ -456,7 +456,7 @@ namespace TELTATRO.ConsoleLicensingKit
       if (connectorConfiguration == null)
       {
         LogContext.LogOutput("Unable to activate: Unknown connector \"" + connectorName + "\". Use servicenow, salesforce or zendesk");
-        return 5030;
+        return ConsoleLicenseReturnCodes.UnknownConnector;
       }
 
       var status = LoadActivationModel(GetConnectorBrandName(connectorConfiguration), out var activationModel);
@@ -543,7 +543,7 @@ namespace TELTATRO.ConsoleLicensingKit
             }
 
             LogContext.LogOutput("Unable to activate: Unknown product \"" + entry.Name + "\" in the license file. Use " + string.Join(", ", GetActivatableEntryNames()) + ", or another TorbeTra product's name starting with TorbeTra_");
-            return 5035;
+            return ConsoleLicenseReturnCodes.UnknownProductInLicenseFile;
           }
           brandName = GetConnectorBrandName(connectorConfiguration);
         }
@@ -573,7 +573,7 @@ namespace TELTATRO.ConsoleLicensingKit
       {
         LogContext.LogOutput("Unable to activate: The license file's Products section has no " + string.Join(", ", GetActivatableEntryNames()) + " entries");
         LogOutcomes(skipped);
-        return 5034;
+        return ConsoleLicenseReturnCodes.NoProductsInLicenseFile;
       }
 
       var result = 0;
@@ -597,7 +597,7 @@ namespace TELTATRO.ConsoleLicensingKit
         // 5006 is the code for ActivationError, which is what an unreachable server produces.
         // After it, the remaining products are marked and not tried, so each one doesn't wait on
         // its own timeout.
-        serverUnreachable |= activateStatus == 5006;
+        serverUnreachable |= activateStatus == ConsoleLicenseReturnCodes.UnableToConnectToActivationServer;
       }
 
       LogOutcomes(activations.Concat(skipped));
@@ -610,7 +610,7 @@ namespace TELTATRO.ConsoleLicensingKit
       if (connectorConfiguration == null)
       {
         LogContext.LogOutput("Unable to deactivate: Unknown connector \"" + connectorName + "\". Use servicenow, salesforce or zendesk");
-        return 5030;
+        return ConsoleLicenseReturnCodes.UnknownConnector;
       }
 
       return await DeactivateConnector(new PluginLicenseController(connectorConfiguration));
@@ -643,7 +643,7 @@ namespace TELTATRO.ConsoleLicensingKit
       {
         LogContext.LastException = e;
         LogContext.LogOutput("Unable to deactivate " + productName + ": " + GetActivationServerErrorMessage(e));
-        return 5006;
+        return ConsoleLicenseReturnCodes.UnableToConnectToActivationServer;
       }
 
       // The local data file is deleted whenever the server call returned, even when it released
@@ -660,7 +660,7 @@ namespace TELTATRO.ConsoleLicensingKit
       if (!serverReleasedActivation)
       {
         LogContext.LogOutput(productName + " deactivated on this machine, but the activation server did not release an activation");
-        return 5031;
+        return ConsoleLicenseReturnCodes.ReleaseActivationFailed;
       }
 
       LogContext.LogOutput(productName + " deactivated");
@@ -694,7 +694,7 @@ namespace TELTATRO.ConsoleLicensingKit
           LogContext.LogOutput("Deactivating " + outcome.Name);
           var status = await DeactivateConnector(connectorLicense);
           result = RecordReleaseOutcome(outcome, status, result);
-          serverUnreachable |= status == 5006;
+          serverUnreachable |= status == ConsoleLicenseReturnCodes.UnableToConnectToActivationServer;
         }
       }
 
@@ -737,10 +737,10 @@ namespace TELTATRO.ConsoleLicensingKit
         case 0:
           outcome.Outcome = "deactivated";
           break;
-        case 5031:
+        case ConsoleLicenseReturnCodes.ReleaseActivationFailed:
           outcome.Outcome = "removed from this machine, but the activation server did not release an activation";
           break;
-        case 5006:
+        case ConsoleLicenseReturnCodes.UnableToConnectToActivationServer:
           outcome.Outcome = "failed, the activation server couldn't be reached; still activated on this machine";
           break;
         default:
@@ -870,7 +870,7 @@ namespace TELTATRO.ConsoleLicensingKit
       if (!url.DoesFileExist())
       {
         LogContext.LogOutput("Unable to activate: License file does not exist");
-        return 5027;
+        return ConsoleLicenseReturnCodes.LicenseFileNotFound;
       }
 
       string json;
@@ -881,7 +881,7 @@ namespace TELTATRO.ConsoleLicensingKit
       catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
       {
         LogContext.LogOutput("Unable to activate: The license file couldn't be read. " + e.Message);
-        return 5032;
+        return ConsoleLicenseReturnCodes.InvalidLicenseFile;
       }
 
       JObject root;
@@ -895,7 +895,7 @@ namespace TELTATRO.ConsoleLicensingKit
       catch (JsonException e)
       {
         LogContext.LogOutput("Unable to activate: The license file is not valid JSON. " + e.Message);
-        return 5032;
+        return ConsoleLicenseReturnCodes.InvalidLicenseFile;
       }
 
       // Products sections are detached from the root before KeepFirstValues runs, so they are
@@ -920,7 +920,7 @@ namespace TELTATRO.ConsoleLicensingKit
         if (!(productsSections[0].Value is JObject productsSection))
         {
           LogContext.LogOutput("Unable to activate: The license file's Products section must be an object with an entry for each product");
-          return 5032;
+          return ConsoleLicenseReturnCodes.InvalidLicenseFile;
         }
 
         var productEntries = new List<JProperty>();
@@ -996,7 +996,7 @@ namespace TELTATRO.ConsoleLicensingKit
         if (!(entry.Value is JObject entryValue))
         {
           LogContext.LogOutput(errorPrefix + "The license file's " + entry.Name + " entry must be an object");
-          return 5032;
+          return ConsoleLicenseReturnCodes.InvalidLicenseFile;
         }
 
         var fields = (JObject)entryValue.DeepClone();
@@ -1030,7 +1030,7 @@ namespace TELTATRO.ConsoleLicensingKit
       catch (Exception e) when (e is JsonException || e is ArgumentException || e is FormatException || e is OverflowException)
       {
         LogContext.LogOutput(errorPrefix + "The license file has a value of the wrong type. " + e.Message);
-        return 5032;
+        return ConsoleLicenseReturnCodes.InvalidLicenseFile;
       }
 
       // A missing entry only fails when the file has a Products section and no top-level key to
@@ -1038,30 +1038,30 @@ namespace TELTATRO.ConsoleLicensingKit
       if (licenseFile.Products != null && entry == null && string.IsNullOrWhiteSpace(activationModel?.LicenseKey))
       {
         LogContext.LogOutput(errorPrefix + "The license file has no " + GetEntryName(brandName) + " entry in its Products section, and no top-level license key");
-        return 5033;
+        return ConsoleLicenseReturnCodes.ProductNotInLicenseFile;
       }
 
       if (!LicenseKey.VerifyLicenseKey(activationModel?.LicenseKey))
       {
         LogContext.LogOutput(errorPrefix + "Invalid license key entry");
-        return 5000;
+        return ConsoleLicenseReturnCodes.InvalidLicenseKey;
       }
       if (!LicenseKey.IsEnterpriseFloating(activationModel.LicenseKey))
       {
         LogContext.LogOutput(errorPrefix + "Command line activation only available for enterprise license keys");
-        return 5026;
+        return ConsoleLicenseReturnCodes.ActivationOnlyForEnterpriseKey;
       }
 
       if (string.IsNullOrWhiteSpace(activationModel.EmailAddress))
       {
         LogContext.LogOutput(errorPrefix + "Email address missing from license file");
-        return 5028;
+        return ConsoleLicenseReturnCodes.EmailAddressNotFound;
       }
 
       if (!new EmailAddressValidator("Email Address", false, false).TryValidate(activationModel.EmailAddress))
       {
         LogContext.LogOutput(errorPrefix + "The entered email address contains invalid characters: \"" + activationModel.EmailAddress + "\"");
-        return 5029;
+        return ConsoleLicenseReturnCodes.InvalidEmailAddress;
       }
 
       if (activationModel.UseProxy)
@@ -1072,7 +1072,7 @@ namespace TELTATRO.ConsoleLicensingKit
         if (string.IsNullOrWhiteSpace(proxy?.Address) || proxy.Port < 1 || proxy.Port > 65535)
         {
           LogContext.LogOutput(errorPrefix + "UseProxy is true, but the license file has no Proxy with an Address and a Port from 1 to 65535");
-          return 5032;
+          return ConsoleLicenseReturnCodes.InvalidLicenseFile;
         }
       }
 
@@ -1198,82 +1198,82 @@ namespace TELTATRO.ConsoleLicensingKit
           return 0;
         case ActivationStatusCode.InvalidKey:
           LogContext.LogOutput("Unable to activate: Invalid license key entry");
-          return 5000;
+          return ConsoleLicenseReturnCodes.InvalidLicenseKey;
         case ActivationStatusCode.InvalidKeyForProduct:
           LogContext.LogOutput("Unable to activate: Invalid license key for product");
-          return 5001;
+          return ConsoleLicenseReturnCodes.InvalidLicenseKeyForProduct;
         case ActivationStatusCode.KeyExpired:
           LogContext.LogOutput("Unable to activate: License key expired");
-          return 5002;
+          return ConsoleLicenseReturnCodes.LicenseKeyExpired;
         case ActivationStatusCode.KeyDisabled:
           LogContext.LogOutput("Unable to activate: License key disabled");
-          return 5003;
+          return ConsoleLicenseReturnCodes.LicenseKeyDisabled;
         case ActivationStatusCode.MaxActivations:
           LogContext.LogOutput("Unable to activate: Out of product activations");
-          return 5004;
+          return ConsoleLicenseReturnCodes.OutOfActivationsForProduct;
         case ActivationStatusCode.MaxEvalActivations:
           LogContext.LogOutput("Unable to activate: Out of product activations");
-          return 5005;
+          return ConsoleLicenseReturnCodes.OutOfActivationsForProductOnDomain;
         case ActivationStatusCode.ActivationError:
           LogContext.LogOutput("Unable to activate: Unable to communicate with activation server");
-          return 5006;
+          return ConsoleLicenseReturnCodes.UnableToConnectToActivationServer;
         case ActivationStatusCode.ActivationDisabled:
           LogContext.LogOutput("Unable to activate: Activation for this machine is disabled");
-          return 5007;
+          return ConsoleLicenseReturnCodes.ActivationDisabled;
         case ActivationStatusCode.ProductNotActivated:
           LogContext.LogOutput("Unable to activate: Product not activated on machine");
-          return 5008;
+          return ConsoleLicenseReturnCodes.NonActivatedMachine;
         case ActivationStatusCode.ServerError:
           LogContext.LogOutput("Unable to activate: Error on activation server");
-          return 5009;
+          return ConsoleLicenseReturnCodes.UnableToReadDatabase;
         case ActivationStatusCode.InvalidKeyForProductVersion:
           LogContext.LogOutput("Unable to activate: Invalid product for license key");
-          return 5010;
+          return ConsoleLicenseReturnCodes.InvalidProduct;
         case ActivationStatusCode.EvalKeyExpired:
           LogContext.LogOutput("Unable to activate: Evaluation key expired");
-          return 5011;
+          return ConsoleLicenseReturnCodes.EvaluationKeyExpired;
         case ActivationStatusCode.TrialExtensionFailure:
           LogContext.LogOutput("Unable to activate: Trial extension key failed");
-          return 5012;
+          return ConsoleLicenseReturnCodes.ExtendTrialKeyFailed;
         case ActivationStatusCode.TrialExtensionKeyUsed:
           LogContext.LogOutput("Unable to activate: Trial extension key was already used");
-          return 5013;
+          return ConsoleLicenseReturnCodes.ExtendTrialKeyFailedUsed;
         case ActivationStatusCode.TrialExtensionKeyExpired:
           LogContext.LogOutput("Unable to activate: Trial extension key expired");
-          return 5014;
+          return ConsoleLicenseReturnCodes.ExtendTrialKeyExpired;
         case ActivationStatusCode.ActivationFailure:
           LogContext.LogOutput("Unable to activate: Invalid activation code");
-          return 5015;
+          return ConsoleLicenseReturnCodes.InvalidActivationCode;
         case ActivationStatusCode.SessionNoInternetConnection:
           LogContext.LogOutput("Unable to activate: No internet access to create floating session");
-          return 5016;
+          return ConsoleLicenseReturnCodes.NoActiveInternetFloatingKey;
         case ActivationStatusCode.WorldClockInfoFailure:
           LogContext.LogOutput("Unable to activate: System clock information changed");
-          return 5017;
+          return ConsoleLicenseReturnCodes.SystemClockChanged;
         case ActivationStatusCode.SessionFailure:
           LogContext.LogOutput("Unable to activate: Error requesting session from server");
-          return 5018;
+          return ConsoleLicenseReturnCodes.SessionRequestError;
         case ActivationStatusCode.NoMachineIdentification:
           LogContext.LogOutput("Unable to activate: No machine identification");
-          return 5019;
+          return ConsoleLicenseReturnCodes.NoMachineID;
         case ActivationStatusCode.InvalidProductVersion:
           LogContext.LogOutput("Unable to activate: Invalid product version");
-          return 5020;
+          return ConsoleLicenseReturnCodes.InvalidProductVersion;
         case ActivationStatusCode.ActivationCodeError:
           LogContext.LogOutput("Unable to activate: Error creating activation code");
-          return 5021;
+          return ConsoleLicenseReturnCodes.UnableToCreateActivationCode;
         case ActivationStatusCode.ProductOffMaintenance:
           LogContext.LogOutput("Unable to activate: Product off maintenance");
-          return 5022;
+          return ConsoleLicenseReturnCodes.ProductNotAvailableOffMaintenance;
         case ActivationStatusCode.ProductHasNoMaintenance:
           LogContext.LogOutput("Unable to activate: Product has no maintenance");
-          return 5023;
+          return ConsoleLicenseReturnCodes.ProductNotAvailableNoMaintenance;
         case ActivationStatusCode.ProductOffEval:
           LogContext.LogOutput("Unable to activate: Product off evaluation");
-          return 5024;
+          return ConsoleLicenseReturnCodes.ProductNotAvailableOffEvaluation;
         case ActivationStatusCode.ProductOffSubscription:
           LogContext.LogOutput("Unable to activate: Product off subscription");
-          return 5025;
+          return ConsoleLicenseReturnCodes.ProductNotAvailableOffSubscription;
       }
       // -1 is returned for any status not listed above, and nothing is logged in that case.
       return -1;
