@@ -283,13 +283,10 @@ namespace TELTATRO.ConsoleLicensingKit
     private void ValidateFloatingActivation(string licenseKey)
     {
       // See if there is a valid activation on the system
-      string activationErrorMessage = null;
-
       var activation = mLicense.GetFloatingKeyActivation(licenseKey);
       if (activation == null || activation.Status != ActivationStatusCode.Success)
       {
-        activationErrorMessage = mLicense.GetActivationErrorMessage(activation != null ? activation.Status : ActivationStatusCode.ActivationError);
-        RaiseCodedException(activationErrorMessage, 2002);
+        RaiseCodedException(mLicense.GetActivationErrorMessage(activation != null ? activation.Status : ActivationStatusCode.ActivationError), 2002);
       }
       else
       {
@@ -1175,7 +1172,7 @@ namespace TELTATRO.ConsoleLicensingKit
 
     ProxyDataFile GetProxyDataFile(bool useProxy, ActivateProductProxyModel model)
     {
-      var proxyDataFile = new ProxyDataFile
+      return new ProxyDataFile
       {
         UseProxyConnection = useProxy,
         Address = model.Address,
@@ -1184,8 +1181,6 @@ namespace TELTATRO.ConsoleLicensingKit
         Username = model.Username,
         Password = model.Password
       };
-
-      return proxyDataFile;
     }
 
     int GetActivationStatusErrorCode(ActivationStatusCode statusCode)
